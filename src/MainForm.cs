@@ -292,7 +292,7 @@ namespace Evnonex
             using (OpenFileDialog dlg = new OpenFileDialog())
             {
                 dlg.Title = I18n.T("fd_title");
-                dlg.Filter = I18n.T("") + " (*.bin)|*.bin|" + I18n.T("ft_all") + " (*.*)|*.*";
+                dlg.Filter = I18n.T("ft_bin") + " (*.bin)|*.bin|" + I18n.T("ft_all") + " (*.*)|*.*";
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
                 try
                 {
@@ -319,7 +319,7 @@ namespace Evnonex
             if (_busy) return;
             if (_fw == null) { ChooseFirmware(); return; }
             if (!_connected || _port == null) { Reconnect(); return; }
-            if (!DarkDialog.Confirm(this, I18n.T("confirm_title"), I18n.T("confirm_body"), I18n.T(""), I18n.T("btn_cancel"))) return;
+            if (!DarkDialog.Confirm(this, I18n.T("confirm_title"), I18n.T("confirm_body"), I18n.T("btn_start"), I18n.T("btn_cancel"))) return;
 
             _busy = true;
             _btnStart.Enabled = false; _btnChoose.Enabled = false; _btnRecheck.Enabled = false;
@@ -443,7 +443,7 @@ namespace Evnonex
 
         public static void Info(IWin32Window owner, string title, string body)
         {
-            using (DialogForm d = new DialogForm(title, body, I18n.T(""), null, false))
+            using (DialogForm d = new DialogForm(title, body, I18n.T("btn_ok"), null, false))
                 d.ShowDialog(owner);
         }
     }
