@@ -46,7 +46,7 @@ namespace Evnonex
             grantpt(_fd);
             unlockpt(_fd);
             string pts = Marshal.PtrToStringAnsi(ptsname(_fd));
-            var t = new byte[64];
+            byte[] t = new byte[64];
             cfmakeraw(t);
             // The slave stays open: master reads never hit EIO between clients
             if (tcsetattr(open(pts, 0x102), 0, t) != 0) throw new IOException("no pty");
@@ -58,7 +58,7 @@ namespace Evnonex
             Console.CancelKeyPress += (o, e) => Quit();
             new Thread(() =>
             {
-                for (var i = Console.OpenStandardInput(); i.ReadByte() >= 0; ) { }
+                for (Stream i = Console.OpenStandardInput(); i.ReadByte() >= 0; ) { }
                 Quit();
             }).Start();
             Console.WriteLine("ready " + Link + " -> " + pts);
@@ -82,9 +82,15 @@ namespace Evnonex
         }
 
         // Argument i, 0 when missing
-        static uint A(byte[] d, int i) => d.Length < 4 * i + 4 ? 0 : BitConverter.ToUInt32(d, 4 * i);
+        static uint A(byte[] d, int i)
+        {
+            return d.Length < 4 * i + 4 ? 0 : BitConverter.ToUInt32(d, 4 * i);
+        }
 
-        static int E(int rom, int stub) => _stub ? stub : rom;
+        static int E(int rom, int stub)
+        {
+            return _stub ? stub : rom;
+        }
 
         static int Next()
         {
@@ -94,7 +100,7 @@ namespace Evnonex
 
         static byte[] Receive()
         {
-            var p = new MemoryStream();
+            MemoryStream p = new MemoryStream();
             for (int b = 0; b != 0xC0 || p.Length == 0; )
             {
                 b = Next();
