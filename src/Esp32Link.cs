@@ -111,10 +111,10 @@ namespace Evnonex
                 data.Write(packet, 0, packet.Length);
                 Send(Words((uint)data.Length));
             }
-            byte[] digest = ReadPacket(Timeout);
+            byte[] digest = ReadPacket(Timeout), bytes = data.ToArray();
             using (MD5 md5 = MD5.Create())
-                if (Convert.ToBase64String(md5.ComputeHash(data.ToArray())) != Convert.ToBase64String(digest)) throw new IOException("the data read from flash fails its MD5 check");
-            return data.ToArray();
+                if (Convert.ToBase64String(md5.ComputeHash(bytes)) != Convert.ToBase64String(digest)) throw new IOException("the data read from flash fails its MD5 check");
+            return bytes;
         }
 
         public void HardReset()
