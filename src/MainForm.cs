@@ -31,6 +31,7 @@ namespace Evnonex
         private Firmware _fw;
         private string _devVersion = "";
         private bool _busy;
+        private bool _scanning;
         private bool _connected;
         private readonly System.Text.StringBuilder _log = new System.Text.StringBuilder();
 
@@ -186,7 +187,8 @@ namespace Evnonex
 
         private void Reconnect()
         {
-            if (_busy) return;
+            if (_busy || _scanning) return;
+            _scanning = true;
             _connected = false;
             _devVersion = "";
             SetPill(I18n.T("pill_detecting"), Pill.Kind.Normal);
@@ -230,6 +232,7 @@ namespace Evnonex
 
             Ui(delegate
             {
+                _scanning = false;
                 _ports = ports;
                 _port = best;
                 _connected = ok;
@@ -399,7 +402,9 @@ namespace Evnonex
 
         private void ShowAdvanced()
         {
-            using (AdvancedForm adv = new AdvancedForm(_log.ToString(), _ports, _port))
+            string log;
+            lock (_lock) log = _log.ToString();
+            using (AdvancedForm adv = new AdvancedForm(log, _ports, _port))
                 adv.ShowDialog(this);
         }
 
