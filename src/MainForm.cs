@@ -373,14 +373,12 @@ namespace Evnonex
                 link.Dispose();
             }
 
-            bool success = ok;
-            string message = error;
             Ui(delegate
             {
                 _busy = false;
                 _btnStart.Enabled = true; _btnStart.Text = I18n.T("btn_start");
                 _btnChoose.Enabled = true; _btnRecheck.Enabled = true;
-                if (success)
+                if (ok)
                 {
                     _bar.Value = 100; _bar.SetState("done");
                     _phase.Text = I18n.T("phase_done");
@@ -393,7 +391,7 @@ namespace Evnonex
                     _phase.Text = I18n.T("phase_write_failed");
                     SetPill(I18n.T("fail_title"), Pill.Kind.Err);
                     string body = I18n.T("body_write_failed");
-                    if (!string.IsNullOrEmpty(message)) body = body + "\n\n" + message;
+                    if (!string.IsNullOrEmpty(error)) body = body + "\n\n" + error;
                     DarkDialog.Info(this, I18n.T("fail_title"), body);
                 }
             });
