@@ -95,7 +95,7 @@ namespace Evnonex
             return Texts[row, Lang == "zh" ? 1 : 2];
         }
 
-        public static string T(string key, object[] args)
+        public static string T(string key, params object[] args)
         {
             return string.Format(T(key), args);
         }

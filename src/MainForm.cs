@@ -429,7 +429,7 @@ namespace Evnonex
 
         private void Progress(double pct)
         {
-            Ui(delegate { _bar.Value = pct; _phase.Text = I18n.T("phase_writing_pct", new object[] { (int)pct }); });
+            Ui(delegate { _bar.Value = pct; _phase.Text = I18n.T("phase_writing_pct", (int)pct); });
         }
     }
 
